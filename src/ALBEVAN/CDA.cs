@@ -68,6 +68,7 @@ namespace ALBEVAN
                     }
                 }
             }
+            HKLMB.Close();
             return list;
         }
             /// <summary>

@@ -49,10 +49,11 @@ namespace FindCD
             }
 
             // Clears leftover numbered entries up to 10, e.g. if two drawers are found, CD03 to
-            // CD10 are removed. Any "_2" entries under those names are not removed here.
+            // CD10 are removed, each with its "_2" entry.
             for (int i = LastDevNum + 1; i <= 10; i++)
             {
                 DeleteCD(String.Format("{0}{1:00}", DevName, i));
+                DeleteCD(String.Format("{0}{1:00}_2", DevName, i));
             }
             // Exit code -1 means no controller was found, 0 means at least one was, even if its
             // registry write failed.
@@ -89,6 +90,13 @@ namespace FindCD
             }
             catch
             { ; }
+            finally
+            {
+                if (RegHKLMB != null)
+                {
+                    RegHKLMB.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -101,7 +109,7 @@ namespace FindCD
             string subkey;
             
             subkey = @"SOFTWARE\OLEforRetail\ServiceOPOS\CashDrawer\" + DeviceName;
-            Registry.LocalMachine.CreateSubKey(subkey);
+            Registry.LocalMachine.CreateSubKey(subkey).Close();
             subkey = @"HKEY_LOCAL_MACHINE\" + subkey;
             Registry.SetValue(subkey, "", "RALRETRA.CashDrawer.1", RegistryValueKind.String);
             Registry.SetValue(subkey, "COM", Port, RegistryValueKind.String);
@@ -110,7 +118,7 @@ namespace FindCD
             Registry.SetValue(subkey, "DrawerStatus", 1, RegistryValueKind.DWord);
 
             subkey = @"SOFTWARE\OLEforRetail\ServiceOPOS\CashDrawer\" + DeviceName2;
-            Registry.LocalMachine.CreateSubKey(subkey);
+            Registry.LocalMachine.CreateSubKey(subkey).Close();
             subkey = @"HKEY_LOCAL_MACHINE\" + subkey;
             Registry.SetValue(subkey, "", "RALRETRA.CashDrawer.1", RegistryValueKind.String);
             Registry.SetValue(subkey, "COM", Port, RegistryValueKind.String);

@@ -137,7 +137,7 @@ namespace FindCD.Tests
             Assert.Equal(first, Value("CD01", "COM"));
             Assert.Equal(first, Value("CD01_2", "COM"));
             Assert.Null(Value("CD02", "DeviceName"));
-            Assert.Equal("CD02_2", Value("CD02_2", "DeviceName"));
+            Assert.Null(Value("CD02_2", "DeviceName"));
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CashDrawer))
             {
                 Assert.DoesNotContain("Default", key.GetValueNames());
