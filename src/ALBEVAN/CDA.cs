@@ -71,11 +71,12 @@ namespace ALBEVAN
             HKLMB.Close();
             return list;
         }
-            /// <summary>
-            /// Returns the reply with CR and LF stripped, or an empty string on no reply or any
-            /// error.
-            /// </summary>
-            public static string GetFirmware(string Port)
+
+        /// <summary>
+        /// Returns the reply with CR and LF stripped, or an empty string on no reply or any
+        /// error.
+        /// </summary>
+        public static string GetFirmware(string Port)
         {
             byte[] cFirmware = { 29, 65, 0x30 };
             string Firmware = "";
