@@ -267,15 +267,7 @@ namespace ALBEVAN
 
         public static int[] WriteTo_CDA1(string Port, int Baud, byte[] cmd)
         {
-            int[] buf = ReadCOM(Port, Baud, cmd);
-            if (buf != null)
-            {
-                return buf;
-            }
-            else
-            {
-                return null;
-            }
+            return ReadCOM(Port, Baud, cmd);
         }
 
         /// <summary>
