@@ -125,7 +125,7 @@ namespace ALBEVAN
             byte[] cCMD = { 29, 114, 2 };
             try
             {
-                int[] v = WriteTo_CDA1(Port, 115200, cCMD);
+                int[] v = WriteTo_CDABytes(Port, 115200, cCMD);
                 if (v != null)
                 {
                     return v[0];
@@ -265,7 +265,7 @@ namespace ALBEVAN
             return data;
         }
 
-        public static int[] WriteTo_CDA1(string Port, int Baud, byte[] cmd)
+        public static int[] WriteTo_CDABytes(string Port, int Baud, byte[] cmd)
         {
             return ReadCOM(Port, Baud, cmd);
         }
