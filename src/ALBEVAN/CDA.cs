@@ -16,12 +16,12 @@ namespace ALBEVAN
         {
             List<CDAInfo> list = new List<CDAInfo>();
 
-            RegistryKey HKLMB = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
-            if (HKLMB == null)
+            RegistryKey SerialCommKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
+            if (SerialCommKey == null)
             {
                 return list;
             }
-            foreach (string value in HKLMB.GetValueNames())
+            foreach (string value in SerialCommKey.GetValueNames())
             {
                 CDAInfo info = new CDAInfo();
                 // Assumes value names hold at least three backslash-separated parts; a shorter
@@ -29,7 +29,7 @@ namespace ALBEVAN
                 string[] tmp = value.Split(new char[] { '\\' });
                 info.Regkey = value;
                 info.ID = tmp[2];
-                info.PortName = HKLMB.GetValue(value).ToString();
+                info.PortName = SerialCommKey.GetValue(value).ToString();
                 info.Version = "";
                 // Only these three driver prefixes are queried; other ports keep an empty Version
                 // and are never added.
@@ -68,7 +68,7 @@ namespace ALBEVAN
                     }
                 }
             }
-            HKLMB.Close();
+            SerialCommKey.Close();
             return list;
         }
 

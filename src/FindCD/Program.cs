@@ -73,18 +73,18 @@ namespace FindCD
         /// </summary>
         static void DeleteCD(string DeviceName)
         {
-            RegistryKey RegHKLMB = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OLEforRetail\\ServiceOPOS\\CashDrawer", true);
+            RegistryKey CashDrawerKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OLEforRetail\\ServiceOPOS\\CashDrawer", true);
             try
             {
                 Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\OLEforRetail\\ServiceOPOS\\CashDrawer\\" + DeviceName);
                 // If DeleteSubKeyTree throws because the subkey is absent, the catch skips this
                 // value cleanup too.
-                string[] values = RegHKLMB.GetValueNames();
+                string[] values = CashDrawerKey.GetValueNames();
                 foreach (string value in values)
                 {
-                    if (RegHKLMB.GetValue(value).ToString() == DeviceName)
+                    if (CashDrawerKey.GetValue(value).ToString() == DeviceName)
                     {
-                        RegHKLMB.DeleteValue(value);
+                        CashDrawerKey.DeleteValue(value);
                     }
                 }
             }
@@ -92,9 +92,9 @@ namespace FindCD
             { ; }
             finally
             {
-                if (RegHKLMB != null)
+                if (CashDrawerKey != null)
                 {
-                    RegHKLMB.Close();
+                    CashDrawerKey.Close();
                 }
             }
         }
