@@ -23,7 +23,7 @@ namespace FindCD
             {
                 DevName = args[0];
             }
-            List<ALBEVAN.CDAInfo> CDs = CDA.FindAllCDA();
+            List<CDAInfo> CDs = CDA.FindAllCDA();
             foreach (CDAInfo cda in CDs)
             {
                 port = cda.PortName;
